@@ -64,7 +64,7 @@ public partial class App : Application
             if (!plan.Any)
             {
                 // An empty plan would do nothing; temp cleanup and the app check are the fallback.
-                plan = new MaintenancePlan(CleanTemp: true, CheckApps: true, CheckDrivers: false, HealthSnapshot: false);
+                plan = new MaintenancePlan(CleanTemp: true, CheckAppUpdates: true, CheckDrivers: false, HealthSnapshot: false);
             }
 
             var log = new List<string>();

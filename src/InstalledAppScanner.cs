@@ -35,7 +35,7 @@ public sealed class InstalledAppScanner
         (RegistryHive.CurrentUser, RegistryView.Registry32, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall")
     ];
 
-    public IReadOnlyList<InstalledApp> Scan(bool includeWindowsApps, bool includeSystemComponents)
+    public IReadOnlyList<InstalledApp> Scan(bool includeWindowsApps = true, bool includeSystemComponents = false)
     {
         // Keys are "name|publisher" compared case-insensitively; TryAdd keeps the first location
         // seen and silently drops later duplicates.

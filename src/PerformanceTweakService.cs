@@ -14,7 +14,7 @@ public sealed partial class PerformanceTweakService
 
     // --- Power plans ------------------------------------------------------------
 
-    public async Task<IReadOnlyList<PowerPlan>> GetPowerPlansAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<PowerPlan>> GetPowerPlansAsync(CancellationToken ct = default)
     {
         var r = await ProcessRunner.RunAsync("powercfg", "/list", ct, TimeSpan.FromSeconds(20));
         var plans = new List<PowerPlan>();
@@ -105,7 +105,7 @@ public sealed partial class PerformanceTweakService
     }
 
     /// <summary>Last boot time in seconds, from the Diagnostics-Performance log (event 100).</summary>
-    public async Task<string> GetBootTimeAsync(CancellationToken ct)
+    public async Task<string> GetBootTimeAsync(CancellationToken ct = default)
     {
         const string ps =
             "$e = Get-WinEvent -LogName 'Microsoft-Windows-Diagnostics-Performance/Operational' " +

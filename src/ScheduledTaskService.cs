@@ -25,7 +25,7 @@ public sealed class ScheduledTaskService
 
         return new ScheduledTaskStatus(
             Installed: true,
-            Frequency: Field(res.StdOut, "Schedule Type"),
+            ScheduleType: Field(res.StdOut, "Schedule Type"),
             NextRun: Field(res.StdOut, "Next Run Time"),
             LastRun: Field(res.StdOut, "Last Run Time"),
             LastResult: Field(res.StdOut, "Last Result"));

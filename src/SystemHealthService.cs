@@ -8,7 +8,7 @@ namespace Syrenex;
 /// </summary>
 public sealed class SystemHealthService
 {
-    public async Task<string> BuildReportAsync(CancellationToken ct)
+    public async Task<string> BuildReportAsync(CancellationToken ct = default)
     {
         // All statements are joined with " ; " into a single command line. Because errors are
         // silenced, a CIM class that is missing leaves a blank value instead of aborting the

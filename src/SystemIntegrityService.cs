@@ -104,7 +104,7 @@ public sealed class SystemIntegrityService
     }
 
     /// <summary>Secure Boot + TPM + BitLocker state.</summary>
-    public async Task<string> GetSecurityPostureAsync(CancellationToken ct)
+    public async Task<string> GetSecurityPostureAsync(CancellationToken ct = default)
     {
         return await Ps(
             @"$o = New-Object System.Text.StringBuilder;" +
@@ -115,7 +115,7 @@ public sealed class SystemIntegrityService
     }
 
     /// <summary>Microsoft Defender antivirus status (read-only).</summary>
-    public async Task<string> GetDefenderStatusAsync(CancellationToken ct)
+    public async Task<string> GetDefenderStatusAsync(CancellationToken ct = default)
     {
         return await Ps(
             @"$s = Get-MpComputerStatus;" +
@@ -128,18 +128,18 @@ public sealed class SystemIntegrityService
     }
 
     /// <summary>Starts a Defender quick scan.</summary>
-    public Task<string> RunDefenderQuickScanAsync(CancellationToken ct) =>
+    public Task<string> RunDefenderQuickScanAsync(CancellationToken ct = default) =>
         Ps("Start-MpScan -ScanType QuickScan; 'Quick scan started.'", ct, TimeSpan.FromMinutes(20));
 
     /// <summary>Forces a Defender signature update.</summary>
-    public Task<string> UpdateDefenderSignaturesAsync(CancellationToken ct) =>
+    public Task<string> UpdateDefenderSignaturesAsync(CancellationToken ct = default) =>
         Ps("Update-MpSignature; 'Signature update requested.'", ct, TimeSpan.FromMinutes(10));
 
     /// <summary>
     /// Critical/error events from the System log in the last week. Driver and
     /// device-stack faults almost always show up here around the time of a crash.
     /// </summary>
-    public async Task<IReadOnlyList<CriticalEvent>> GetCriticalEventsAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<CriticalEvent>> GetCriticalEventsAsync(CancellationToken ct = default)
     {
         var output = await Ps(
             @"Get-WinEvent -FilterHashtable @{LogName='System';Level=1,2;StartTime=(Get-Date).AddDays(-7)} -MaxEvents 40 -ErrorAction SilentlyContinue | " +
@@ -177,7 +177,7 @@ public sealed class SystemIntegrityService
     }
 
     /// <summary>Loaded drivers that fail the digital signature check, from driverquery.</summary>
-    public async Task<IReadOnlyList<UnsignedDriver>> GetUnsignedDriversAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<UnsignedDriver>> GetUnsignedDriversAsync(CancellationToken ct = default)
     {
         var result = await ProcessRunner.RunAsync("driverquery", "/si /fo csv", ct, TimeSpan.FromSeconds(60));
         var list = new List<UnsignedDriver>();

@@ -1,0 +1,9 @@
+namespace Syrenex;
+
+/// <summary>The heading a cleanup category is listed under.</summary>
+public enum CleanupGroup
+{
+    TempCache,
+    System,
+    Browsers
+}

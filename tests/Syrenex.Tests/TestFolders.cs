@@ -1,0 +1,41 @@
+using System.Runtime.CompilerServices;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Syrenex.Tests;
+
+/// <summary>
+/// Points local app data (the settings folder), roaming app data, the temp folder and the working
+/// directory at a fresh test folder before any test runs, so no test touches the real profile.
+/// Tests share these folders, so they run one at a time.
+/// </summary>
+internal static class TestFolders
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "syrenex-tests-" + Guid.NewGuid().ToString("N"));
+
+    public static string Temp => Path.Combine(Root, "tmp");
+
+    [ModuleInitializer]
+    internal static void Redirect()
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "tmp"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "roaming"));
+        Environment.SetEnvironmentVariable("TMPDIR", Temp);
+        Directory.SetCurrentDirectory(Root);
+    }
+
+    /// <summary>A new empty folder under the test root.</summary>
+    public static string NewFolder(string name)
+    {
+        var path = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    /// <summary>Empties the settings folder, so each test starts without saved settings or history.</summary>
+    public static void ResetSettings()
+    {
+        if (Directory.Exists(SettingsStore.DirectoryPath)) Directory.Delete(SettingsStore.DirectoryPath, true);
+    }
+}
