@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Syrenex;
 
@@ -75,7 +76,8 @@ public static class SettingsStore
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Syrenex", "settings.json");
 
-    private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
+    // Named literals let the unset (NaN) window position be saved and read back.
+    private static readonly JsonSerializerOptions Options = new() { WriteIndented = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
 
     public static string DirectoryPath => Path.GetDirectoryName(FilePath)!;
 
@@ -87,7 +89,7 @@ public static class SettingsStore
             {
                 string json = File.ReadAllText(FilePath);
                 // JSON "null" deserializes to null, which is replaced by defaults.
-                return JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
+                return JsonSerializer.Deserialize<AppSettings>(json, Options) ?? new AppSettings();
             }
         }
         catch

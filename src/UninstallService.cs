@@ -153,7 +153,7 @@ public sealed class UninstallService
     /// </summary>
     private static bool IsProtected(string path, IReadOnlyList<string> roots)
     {
-        if (string.Equals(Path.GetPathRoot(path)?.TrimEnd(Path.DirectorySeparatorChar), path, StringComparison.OrdinalIgnoreCase)) return true;
+        if (string.Equals(Path.GetPathRoot(path), path, StringComparison.OrdinalIgnoreCase)) return true;
         var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         if (windows.Length > 0 && (path + Path.DirectorySeparatorChar).StartsWith(windows + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true;
         var system = roots.Append(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)).Where(p => p.Length > 0);

@@ -18,7 +18,8 @@ internal static class TestFolders
     [ModuleInitializer]
     internal static void Redirect()
     {
-        Directory.CreateDirectory(Path.Combine(Root, "tmp"));
+        // GetFolderPath gives "" for a folder that doesn't exist, so each one is made first.
+        foreach (var dir in new[] { "tmp", "local", "roaming" }) Directory.CreateDirectory(Path.Combine(Root, dir));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "roaming"));
         Environment.SetEnvironmentVariable("TMPDIR", Temp);
@@ -33,7 +34,7 @@ internal static class TestFolders
         return path;
     }
 
-    /// <summary>Empties the settings folder, so each test starts without saved settings or history.</summary>
+    /// <summary>Removes the settings folder, so a test starts without saved settings or history.</summary>
     public static void ResetSettings()
     {
         if (Directory.Exists(SettingsStore.DirectoryPath)) Directory.Delete(SettingsStore.DirectoryPath, true);
