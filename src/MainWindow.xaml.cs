@@ -231,8 +231,13 @@ public partial class MainWindow : Window
         Activate();
     }
 
-    private sealed record NavItem(string Key, string Label, Func<UserControl> Create, Action<UserControl> RefreshPage)
+    /// <summary>A page in the list: a class, not a record, so the list selects it by reference.</summary>
+    private sealed class NavItem(string key, string label, Func<UserControl> create, Action<UserControl> refreshPage)
     {
+        public string Key { get; } = key;
+        public string Label { get; } = label;
+        public Func<UserControl> Create { get; } = create;
+        public Action<UserControl> RefreshPage { get; } = refreshPage;
         public UserControl? Page { get; set; }
     }
 }

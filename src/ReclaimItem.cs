@@ -1,13 +1,8 @@
-using System.ComponentModel;
-
 namespace Syrenex;
 
 /// <summary>One area of reclaimable disk space and the action that frees it.</summary>
-public sealed class ReclaimItem : INotifyPropertyChanged
+public sealed class ReclaimItem : SelectableItem
 {
-    private bool _selected;
-    private string _status = "";
-
     public required string Id { get; init; }
     public required string Name { get; init; }
     public string Detail { get; set; } = "";
@@ -20,18 +15,4 @@ public sealed class ReclaimItem : INotifyPropertyChanged
     public string Warning { get; init; } = "";
     /// <summary>A folder to open for review, or null when there is none.</summary>
     public string? OpenPath { get; init; }
-
-    public bool Selected
-    {
-        get => _selected;
-        set { if (_selected != value) { _selected = value; PropertyChanged?.Invoke(this, new(nameof(Selected))); } }
-    }
-
-    public string Status
-    {
-        get => _status;
-        set { if (_status != value) { _status = value; PropertyChanged?.Invoke(this, new(nameof(Status))); } }
-    }
-
-    public event PropertyChangedEventHandler? PropertyChanged;
 }
