@@ -57,4 +57,27 @@ public class CleanupServiceTests
 
         Assert.Equal(new CleanupResult(7, 1, 1), result);
     }
+
+    [Fact]
+    public void BuildCategories_TakesOnlyTheCacheFoldersOfStandardBrowserProfiles()
+    {
+        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var chrome = Path.Combine(local, "Google", "Chrome", "User Data");
+        foreach (var profile in new[] { "Default", "Profile 1", "System Profile", "Guest Profile" })
+            Directory.CreateDirectory(Path.Combine(chrome, profile));
+        var firefoxProfile = Path.Combine(local, "Mozilla", "Firefox", "Profiles", "abcd.default-release");
+        Directory.CreateDirectory(firefoxProfile);
+
+        var categories = new CleanupService().BuildCategories();
+
+        var chromeCache = categories.Single(c => c.Id == "chrome-cache");
+        Assert.Equal(CleanupGroup.Browsers, chromeCache.Group);
+        Assert.Equal(8, chromeCache.Paths.Count);
+        Assert.All(chromeCache.Paths, p => Assert.True(
+            p.StartsWith(Path.Combine(chrome, "Default") + "/") || p.StartsWith(Path.Combine(chrome, "Profile 1") + "/")));
+        Assert.Equal(new[] { Path.Combine(firefoxProfile, "cache2"), Path.Combine(firefoxProfile, "startupCache") },
+            categories.Single(c => c.Id == "firefox-cache").Paths);
+        Assert.DoesNotContain(categories, c => c.Id is "edge-cache" or "brave-cache");
+        Assert.Equal(Path.GetTempPath(), categories.Single(c => c.Id == "user-temp").Paths.Single());
+    }
 }

@@ -10,9 +10,9 @@ public class LicenseServiceTests
     private static readonly string TestPublicKey = Convert.ToBase64String(TestKey.ExportSubjectPublicKeyInfo());
 
     /// <summary>A token signed with the test key that expires the given number of days from now.</summary>
-    private static string Token(double daysLeft, string? device = null, ECDsa? key = null) => LicenseToken.Sign(new LicensePayload
+    private static string Token(double daysLeft, string? device = null, ECDsa? key = null, string email = "owner@example.test") => LicenseToken.Sign(new LicensePayload
     {
-        Email = "owner@example.test",
+        Email = email,
         IssuedUtc = DateTimeOffset.UtcNow.AddDays(-30),
         ExpiresUtc = DateTimeOffset.UtcNow.AddDays(daysLeft),
         Device = device
@@ -56,7 +56,7 @@ public class LicenseServiceTests
     }
 
     [Fact]
-    public void ApplyToken_RefusesABadSignatureOrAnotherDevice_AndStoresAGoodToken()
+    public void ApplyToken_RefusesABadSignatureAnotherDeviceOrNoEmail_AndStoresAGoodToken()
     {
         TestFolders.ResetSettings();
         var settings = new AppSettings();
@@ -65,6 +65,7 @@ public class LicenseServiceTests
 
         Assert.False(service.ApplyToken(Token(30, key: otherKey)));
         Assert.False(service.ApplyToken(Token(30, device: "ANOTHER-DEVICE")));
+        Assert.False(service.ApplyToken(Token(30, email: " ")));
         Assert.False(service.ApplyToken("INVL.not-a-token"));
         Assert.Equal("", settings.LicenseToken);
 

@@ -5,8 +5,8 @@ using System.Runtime.CompilerServices;
 namespace Syrenex.Tests;
 
 /// <summary>
-/// Points local app data (the settings folder), roaming app data, the temp folder and the working
-/// directory at a fresh test folder before any test runs, so no test touches the real profile.
+/// Points local app data (the settings folder), roaming app data, the user profile, the temp folder
+/// and the working directory at a fresh test folder before any test runs, so no test touches the real profile.
 /// Tests share these folders, so they run one at a time.
 /// </summary>
 internal static class TestFolders
@@ -19,9 +19,10 @@ internal static class TestFolders
     internal static void Redirect()
     {
         // GetFolderPath gives "" for a folder that doesn't exist, so each one is made first.
-        foreach (var dir in new[] { "tmp", "local", "roaming" }) Directory.CreateDirectory(Path.Combine(Root, dir));
+        foreach (var dir in new[] { "tmp", "local", "roaming", "home" }) Directory.CreateDirectory(Path.Combine(Root, dir));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "roaming"));
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
         Environment.SetEnvironmentVariable("TMPDIR", Temp);
         Directory.SetCurrentDirectory(Root);
     }
