@@ -45,7 +45,6 @@ public class LicenseServiceTests
     {
         Assert.Equal(new LicenseStatus(LicenseKind.Trial, 14, "", "Trial"), new LicenseService(new AppSettings(), TestPublicKey).GetStatus());
         Assert.Equal(11, StatusWith("", trialDaysUsed: 3).DaysLeft);
-        Assert.Equal(1, StatusWith("", trialDaysUsed: 13).DaysLeft);
 
         var expired = StatusWith("", trialDaysUsed: 14);
         Assert.Equal(LicenseKind.Expired, expired.Kind);

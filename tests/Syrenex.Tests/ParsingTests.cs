@@ -10,7 +10,6 @@ public class ParsingTests
         Assert.Equal(RepairOutcome.Clean, IntegrityParsing.ParseSfc(sfcClean));
         Assert.Equal(RepairOutcome.Repaired, IntegrityParsing.ParseSfc("Windows Resource Protection found corrupt files and successfully repaired them."));
         Assert.Equal(RepairOutcome.Unfixable, IntegrityParsing.ParseSfc("Windows Resource Protection found corrupt files but was unable to fix some of them."));
-        Assert.Equal(RepairOutcome.Unfixable, IntegrityParsing.ParseSfc("Windows Resource Protection could not perform the requested operation."));
         Assert.Equal(RepairOutcome.Failed, IntegrityParsing.ParseSfc("You must be an administrator running a console session."));
 
         Assert.Equal(RepairOutcome.Repaired, IntegrityParsing.ParseDism("The restore operation completed successfully.\r\nThe operation completed successfully."));

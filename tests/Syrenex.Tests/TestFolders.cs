@@ -25,6 +25,7 @@ internal static class TestFolders
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
         Environment.SetEnvironmentVariable("TMPDIR", Temp);
         Directory.SetCurrentDirectory(Root);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
     }
 
     /// <summary>A new empty folder under the test root.</summary>
