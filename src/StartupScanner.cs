@@ -92,10 +92,16 @@ public sealed class StartupScanner
         var json = r.StdOut.Trim();
         if (json.Length == 0) return Array.Empty<StartupEntry>();
 
-        // ConvertTo-Json emits a bare object rather than an array when exactly one task comes back.
-        var tasks = json.StartsWith('[')
-            ? JsonSerializer.Deserialize<List<LogonTask>>(json) ?? new()
-            : new List<LogonTask> { JsonSerializer.Deserialize<LogonTask>(json)! };
+        List<LogonTask> tasks;
+        try
+        {
+            // ConvertTo-Json emits a bare object rather than an array when exactly one task comes
+            // back, so both shapes must be handled.
+            tasks = json.StartsWith('[')
+                ? JsonSerializer.Deserialize<List<LogonTask>>(json) ?? new()
+                : new List<LogonTask> { JsonSerializer.Deserialize<LogonTask>(json)! };
+        }
+        catch (JsonException) { return Array.Empty<StartupEntry>(); }
         return tasks.Select(t =>
         {
             var entry = new StartupEntry { Name = t.Name, Command = t.Command ?? "", Kind = StartupKind.ScheduledTask, Key = t.Path };

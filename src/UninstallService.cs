@@ -13,7 +13,7 @@ public sealed class UninstallService
     private const string HklmPrefix = @"HKEY_LOCAL_MACHINE\";
 
     /// <summary>Registry keys shared by many programs; never offered even when a name matches.</summary>
-    private static readonly string[] SharedKeys = { "Microsoft", "Classes", "Policies", "Wow6432Node", "Clients" };
+    private static readonly string[] SharedKeys = { "Microsoft", "Windows", "Classes", "Policies", "Wow6432Node", "Clients" };
 
     /// <summary>
     /// True when the uninstaller exits with 0, or with 3010 / 1641 (done, restart needed); false
@@ -50,6 +50,9 @@ public sealed class UninstallService
     /// </summary>
     public IReadOnlyList<LeftoverItem> FindLeftovers(InstalledApp app)
     {
+        var name = app.Name.Trim();
+        var publisher = app.Publisher.Trim();
+        if (name.Length == 0) return Array.Empty<LeftoverItem>();
         var roots = new[]
             {
                 Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86,
@@ -57,8 +60,6 @@ public sealed class UninstallService
                 Environment.SpecialFolder.LocalApplicationData
             }
             .Select(Environment.GetFolderPath).Where(p => p.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        var name = app.Name.Trim();
-        var publisher = app.Publisher.Trim();
 
         var folders = new List<string>();
         if (app.InstallLocation.Trim().Trim('"') is { Length: > 0 } location) folders.Add(location);
@@ -74,7 +75,7 @@ public sealed class UninstallService
             try
             {
                 var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
-                if (name.Length == 0 || !Directory.Exists(full) || IsProtected(full, roots)
+                if (!Directory.Exists(full) || IsProtected(full, roots)
                     || IsSharedPublisherFolder(full, roots, publisher, name)
                     || found.Any(f => f.Path.Equals(full, StringComparison.OrdinalIgnoreCase))) continue;
                 found.Add(new LeftoverItem { Display = full, Path = full });
@@ -82,7 +83,7 @@ public sealed class UninstallService
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException) { }
         }
 
-        if (name.Length == 0 || SharedKeys.Contains(name, StringComparer.OrdinalIgnoreCase)) return found;
+        if (SharedKeys.Contains(name, StringComparer.OrdinalIgnoreCase)) return found;
         var keys = new List<string>();
         if (publisher.Length > 0) keys.Add($@"Software\{publisher}\{name}");
         keys.Add($@"Software\{name}");
@@ -92,7 +93,8 @@ public sealed class UninstallService
             {
                 try
                 {
-                    using var open = BaseKey(prefix + key).OpenSubKey(key);
+                    using var root = BaseKey(prefix + key);
+                    using var open = root.OpenSubKey(key);
                     if (open is not null) found.Add(new LeftoverItem { Display = prefix + key, Path = prefix + key, IsRegistryKey = true });
                 }
                 catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException or PlatformNotSupportedException) { }
