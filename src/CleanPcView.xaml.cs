@@ -167,6 +167,7 @@ public partial class CleanPcView : UserControl
                 _findings.Add(finding);
             }
 
+            SummaryText.Text = $"Reclaimable (selected): {Sizes.Human(_categories.Where(c => c.Selected && c.Bytes > 0).Sum(c => c.Bytes))}   |   registry items: {_findings.Count}";
             _shell.SetStatus("Cleanup complete");
         }
         catch (OperationCanceledException)

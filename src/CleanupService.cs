@@ -91,8 +91,8 @@ public sealed class CleanupService
             {
                 Id = "delivery-opt", Name = "Delivery Optimization files", Group = CleanupGroup.System,
                 Note = "Peer-to-peer update cache.", DefaultOn = false,
-                Paths = [@"C:\Windows\SoftwareDistribution\DeliveryOptimization",
-                         @"C:\Windows\ServiceProfiles\NetworkService\AppData\Local\Microsoft\Windows\DeliveryOptimization"]
+                Paths = [Path.Combine(windows, "SoftwareDistribution", "DeliveryOptimization"),
+                         Path.Combine(windows, "ServiceProfiles", "NetworkService", "AppData", "Local", "Microsoft", "Windows", "DeliveryOptimization")]
             },
             new()
             {
@@ -190,8 +190,9 @@ public sealed class CleanupService
                 // reports no per-item result.
                 var before = QueryRecycleBinSize();
                 // Flags 0x7 combine no-confirmation, no-progress-UI and no-sound; a null root path
-                // empties the bin on every drive.
-                SHEmptyRecycleBin(IntPtr.Zero, null, 0x7); // no confirm, no progress UI
+                // empties the bin on every drive. A failed call on a bin that held something counts
+                // as one error and frees nothing; an already empty bin is not an error.
+                if (SHEmptyRecycleBin(IntPtr.Zero, null, 0x7) != 0 && before > 0) { errors++; continue; }
                 // The size is read before emptying because nothing is left to measure afterwards.
                 // A failed query returns 0, so a bin that could not be measured adds nothing to
                 // the freed total.
@@ -335,7 +336,10 @@ public sealed class CleanupService
             string[] subs;
             try { subs = Directory.GetDirectories(dir); }
             catch { subs = []; }
-            foreach (var s in subs) stack.Push(s);
+            // Junctions and symlinks are never descended, so the sweep stays inside its folders
+            // and a link loop can't keep it going.
+            foreach (var s in subs)
+                if ((new DirectoryInfo(s).Attributes & FileAttributes.ReparsePoint) == 0) stack.Push(s);
         }
     }
 

@@ -75,9 +75,9 @@ public sealed class DiskScanner
     private static DiskScanResult Scan(string root, IProgress<string>? progress, CancellationToken ct)
     {
         var sw = Environment.TickCount64;
-        // Normalises to exactly one trailing separator, so "C:" and "C:\\" both become "C:\\" and
-        // match the byPath key and the root check below.
-        root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)) + Path.DirectorySeparatorChar;
+        // Normalises to exactly one trailing separator, so "D:\data" and "D:\data\" both become
+        // "D:\data\" and a drive root stays "C:\"; the key matches byPath and the root check below.
+        root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
         var rootNode = new FolderNode { Path = root, Name = root };
         var byPath = new Dictionary<string, FolderNode>(StringComparer.OrdinalIgnoreCase) { [root] = rootNode };
@@ -168,8 +168,9 @@ public sealed class DiskScanner
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
             {
+                // A folder whose file listing already failed is counted once.
+                if (!node.Denied) denied++;
                 node.Denied = true;
-                denied++;
             }
         }
 

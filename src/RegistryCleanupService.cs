@@ -88,7 +88,8 @@ public sealed class RegistryCleanupService
                     // strip the per-file header so only the first export carries it
                     var body = string.Join('\n', text.Split('\n').SkipWhile(l =>
                         l.StartsWith("Windows Registry Editor", StringComparison.Ordinal) || l.Trim().Length == 0));
-                    await File.AppendAllTextAsync(backupPath, body + Environment.NewLine + Environment.NewLine, ct);
+                    // Appended in the header's UTF-16, so the whole file reads as one .reg export.
+                    await File.AppendAllTextAsync(backupPath, body + Environment.NewLine + Environment.NewLine, Encoding.Unicode, ct);
                 }
             }
             catch { /* best effort — a failed backup of one key shouldn't block the cleanup */ }
@@ -104,6 +105,8 @@ public sealed class RegistryCleanupService
         using var uninstall = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
         if (uninstall is null) return;
         var hiveName = hive == RegistryHive.LocalMachine ? "HKEY_LOCAL_MACHINE" : "HKEY_CURRENT_USER";
+        // reg.exe sees the 64-bit view, where the 32-bit keys stand under WOW6432Node.
+        var wow = view == RegistryView.Registry32 ? @"WOW6432Node\" : "";
 
         foreach (var name in uninstall.GetSubKeyNames())
         {
@@ -138,7 +141,7 @@ public sealed class RegistryCleanupService
                     Category = "Dead uninstall entry",
                     Detail = displayName,
                     Reason = "folder missing: " + installLocation,
-                    BackupKey = $@"{hiveName}\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{name}",
+                    BackupKey = $@"{hiveName}\SOFTWARE\{wow}Microsoft\Windows\CurrentVersion\Uninstall\{name}",
                     Hive = hive, View = view,
                     SubKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + name
                 });
@@ -170,7 +173,8 @@ public sealed class RegistryCleanupService
                         Category = "Dead App Paths entry",
                         Detail = name,
                         Reason = "missing: " + path,
-                        BackupKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\" + name,
+                        // reg.exe sees the 64-bit view, where the 32-bit keys stand under WOW6432Node.
+                        BackupKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\" + (view == RegistryView.Registry32 ? @"WOW6432Node\" : "") + @"Microsoft\Windows\CurrentVersion\App Paths\" + name,
                         Hive = RegistryHive.LocalMachine, View = view,
                         SubKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\" + name
                     });
@@ -189,12 +193,14 @@ public sealed class RegistryCleanupService
         {
             ct.ThrowIfCancellationRequested();
             var path = key.GetValue(valueName)?.ToString()?.Trim() ?? "";
+            var full = Environment.ExpandEnvironmentVariables(path);
             // Drive roots like "C:\" are three characters long, so the length test drops them. UNC
-            // paths are skipped so that an offline share is not reported as gone.
-            if (path.Length <= 3 || path.StartsWith("\\\\")) continue; // skip UNC + drive roots
+            // paths are skipped so that an offline share is not reported as gone, and so are shell
+            // locations such as "This PC" or "shell:Downloads", which are not rooted paths.
+            if (path.Length <= 3 || path.StartsWith("\\\\") || !Path.IsPathRooted(full)) continue; // skip UNC + drive roots
             // Typed paths may name either a file or a folder, so the entry is stale only when
-            // neither exists.
-            bool isDir = Directory.Exists(path), isFile = File.Exists(path);
+            // neither exists. Environment variables such as %USERPROFILE% are expanded first.
+            bool isDir = Directory.Exists(full), isFile = File.Exists(full);
             if (!isDir && !isFile)
             {
                 findings.Add(new RegistryFinding

@@ -147,9 +147,11 @@ public sealed partial class StorageReclaimService
         {
             case "recycle-bin":
                 // These shell flags empty every drive's bin without a confirmation dialog,
-                // progress UI or sound.
-                SHEmptyRecycleBin(IntPtr.Zero, null, 0x00000001 | 0x00000002 | 0x00000004);
-                return "Recycle Bin emptied.";
+                // progress UI or sound. A failed call is reported, unless the bin was already
+                // empty, which the shell also answers with a failure.
+                return SHEmptyRecycleBin(IntPtr.Zero, null, 0x00000001 | 0x00000002 | 0x00000004) == 0 || item.Bytes == 0
+                    ? "Recycle Bin emptied."
+                    : "The Recycle Bin could not be emptied.";
 
             case "hiberfil":
                 // This turns off both hibernate and Fast Startup. A failure returns powercfg's own
@@ -265,7 +267,9 @@ public sealed partial class StorageReclaimService
                     catch (IOException) { }        // in use — skip
                     catch (UnauthorizedAccessException) { }
                 }
-                foreach (var sub in new DirectoryInfo(d).EnumerateDirectories()) stack.Push(sub.FullName);
+                // Junctions and symlinks are never descended, so nothing outside the folder is deleted.
+                foreach (var sub in new DirectoryInfo(d).EnumerateDirectories())
+                    if ((sub.Attributes & FileAttributes.ReparsePoint) == 0) stack.Push(sub.FullName);
             }
             catch (UnauthorizedAccessException) { }
             catch (IOException) { }

@@ -22,6 +22,9 @@ public class CleanupServiceTests
         var cache = TestFolders.NewFolder("cache");
         File(cache, "x.bin", 100);
         File(cache, Path.Combine("nested", "y.bin"), 200);
+        // A link out of the folder is never followed, so the file behind it is neither counted nor deleted.
+        var outside = File(TestFolders.NewFolder("outside"), "z.bin", 400);
+        Directory.CreateSymbolicLink(Path.Combine(cache, "link"), Path.GetDirectoryName(outside)!);
 
         var logCategory = new CleanupCategory { Id = "logs", Name = "Logs", Note = "", Paths = [logs], FilePattern = "*.log" };
         var cacheCategory = new CleanupCategory { Id = "cache", Name = "Cache", Note = "", Paths = [cache, Path.Combine(cache, "missing")] };
@@ -40,7 +43,8 @@ public class CleanupServiceTests
         Assert.True(System.IO.File.Exists(keptInFolder));
         Assert.False(Directory.Exists(Path.Combine(logs, "sub")));
         Assert.True(Directory.Exists(cache));
-        Assert.Empty(Directory.EnumerateFileSystemEntries(cache));
+        Assert.Equal(new[] { Path.Combine(cache, "link") }, Directory.EnumerateFileSystemEntries(cache));
+        Assert.True(System.IO.File.Exists(outside));
         Assert.Equal("Done. Freed 380 B in 5 files (0 skipped).", progress.Reports[^1]);
     }
 

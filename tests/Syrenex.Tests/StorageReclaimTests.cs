@@ -9,6 +9,10 @@ public class StorageReclaimTests
         Directory.CreateDirectory(Path.Combine(TestFolders.Temp, "setup"));
         File.WriteAllBytes(Path.Combine(TestFolders.Temp, "a.tmp"), new byte[300]);
         File.WriteAllBytes(Path.Combine(TestFolders.Temp, "setup", "b.tmp"), new byte[700]);
+        // A link out of the temp folder is never followed, so the file behind it stays.
+        var outside = Path.Combine(TestFolders.NewFolder("outside"), "keep.txt");
+        File.WriteAllBytes(outside, new byte[50]);
+        Directory.CreateSymbolicLink(Path.Combine(TestFolders.Temp, "link"), Path.GetDirectoryName(outside)!);
         var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
         Directory.CreateDirectory(Path.Combine(downloads, "old"));
         File.WriteAllBytes(Path.Combine(downloads, "recent.zip"), new byte[5000]);
@@ -28,6 +32,8 @@ public class StorageReclaimTests
         Assert.Equal(-1, items["component-store"].Bytes);
 
         Assert.Equal("Removed 1000 B of temporary files.", await service.ApplyAsync(items["temp"], null, CancellationToken.None));
+        Assert.True(File.Exists(outside));
+        Directory.Delete(Path.Combine(TestFolders.Temp, "link"));
         Assert.Empty(Directory.EnumerateFiles(TestFolders.Temp, "*", SearchOption.AllDirectories));
         Assert.True(Directory.Exists(Path.Combine(TestFolders.Temp, "setup")));
         Assert.Equal("Nothing to do.", await service.ApplyAsync(items["downloads-old"], null, CancellationToken.None));
