@@ -72,6 +72,9 @@ public partial class App : Application
             // Task.Run keeps the async work off the UI thread, so blocking with GetResult cannot
             // deadlock on the dispatcher.
             MaintenanceRunResult result = Task.Run(() => new MaintenanceService().RunAsync(plan, progress, trigger: "scheduled", CancellationToken.None)).GetAwaiter().GetResult();
+            // Progress posts its reports to this blocked dispatcher; a lower-priority no-op runs
+            // them all first, so every step line is in the log before it is written.
+            Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Background);
             // The summary line goes first so the log file opens with the outcome.
             log.Insert(0, $"Syrenex maintenance ({result.When}) - freed {result.FreedText}, {result.UpdatesText}, {result.Outcome}");
 

@@ -186,8 +186,7 @@ namespace Syrenex
         }
 
         /// <summary>
-        /// Unlike the other handlers there is no catch here, so an exception from RunNowAsync
-        /// escapes this async void handler. SetBusy(false) still runs.
+        /// Starts the scheduled task now; a failure to start it is logged like the other handlers'.
         /// </summary>
         private async void RunTask_Click(object sender, RoutedEventArgs e)
         {
@@ -197,6 +196,10 @@ namespace Syrenex
                 var message = await _task.RunNowAsync(CancellationToken.None);
                 _shell.Log("Auto-care: " + message);
                 _shell.SetStatus(message);
+            }
+            catch (Exception ex)
+            {
+                _shell.Log("Auto-care: could not start the task - " + ex.Message);
             }
             finally
             {

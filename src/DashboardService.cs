@@ -10,7 +10,8 @@ public sealed class DashboardSnapshot
 {
     public IReadOnlyList<DriveUsage> Drives { get; set; } = Array.Empty<DriveUsage>();
 
-    public int PrivacyScore { get; set; }
+    /// <summary>Null when the privacy settings couldn't be read.</summary>
+    public int? PrivacyScore { get; set; }
     public int StartupItems { get; set; }
 
     /// <summary>Null when the driver scan didn't run (it is the slow one).</summary>
@@ -53,7 +54,7 @@ public sealed class DashboardService
             snap.PrivacyScore = svc.Score(toggles);
             if (snap.PrivacyScore < 50) warnings.Add($"privacy score is {snap.PrivacyScore}%");
         }
-        catch { }
+        catch { warnings.Add("privacy settings could not be read"); }
 
         try
         {
@@ -66,7 +67,7 @@ public sealed class DashboardService
             snap.CrashDumps = sys.GetCrashDumps().Count;
             if (snap.CrashDumps > 0) warnings.Add($"{snap.CrashDumps} kernel crash dump(s)");
         }
-        catch { }
+        catch { warnings.Add("reboot and crash-dump state could not be read"); }
 
         try
         {
@@ -111,11 +112,12 @@ public sealed class DashboardService
         // lose 50.
         score -= s.Drives.Count(d => d.TotalBytes > 0 && d.FreeBytes < d.TotalBytes * 0.10) * 15;
         score -= s.Drives.Count(d => d.TotalBytes > 0 && d.FreeBytes < d.TotalBytes * 0.05) * 10;
-        if (!s.PendingReboot.StartsWith("No reboot", StringComparison.OrdinalIgnoreCase)) score -= 5;
+        // An unread reboot state (empty) costs nothing.
+        if (s.PendingReboot.Length > 0 && !s.PendingReboot.StartsWith("No reboot", StringComparison.OrdinalIgnoreCase)) score -= 5;
         // Crash dumps are capped at -20: 3 dumps give -20, not -21.
         score -= Math.Min(20, s.CrashDumps * 7);
-        // Integer division: a privacy score of 37 gives 63/5 = -12.
-        score -= (100 - s.PrivacyScore) / 5; // up to -20 for a fully-open system
+        // Integer division: a privacy score of 37 gives 63/5 = -12. An unread score costs nothing.
+        score -= (100 - (s.PrivacyScore ?? 100)) / 5; // up to -20 for a fully-open system
         // Driver problems have no cap; the Clamp below keeps the result within 0..100.
         score -= (s.DriverProblems ?? 0) * 8;
         return Math.Clamp(score, 0, 100);

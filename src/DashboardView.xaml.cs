@@ -68,7 +68,7 @@ public partial class DashboardView : UserControl, IFeaturePage
             DiskValue.Text = cDrive == null ? "-" : $"{Sizes.Human(cDrive.FreeBytes)} free";
             DiskSub.Text = cDrive == null ? "" : $"of {Sizes.Human(cDrive.TotalBytes)} on {cDrive.Root}";
 
-            PrivacyValue.Text = $"{snapshot.PrivacyScore}%";
+            PrivacyValue.Text = snapshot.PrivacyScore is { } privacy ? $"{privacy}%" : "-";
             // Shortens the pending-reboot text to fit the card, for example "Reboot pending:
             // updates" becomes "pending: updates".
             RebootValue.Text = snapshot.PendingReboot.Replace("Reboot pending: ", "pending: ");

@@ -116,9 +116,11 @@ public sealed class DriverScanner
             """, ct);
 
         // Inventory ignores timeouts and returns what it parsed; a scan with no output would
-        // wrongly look like "nothing to update", so it throws instead.
+        // wrongly look like "nothing to update", so a timeout or a failed scan throws instead.
         if (r.TimedOut)
             throw new TimeoutException("Windows Update driver scan timed out.");
+        if (r.ExitCode != 0)
+            throw new InvalidOperationException("Windows Update driver scan failed: " + r.Combined.Trim());
         return Deserialize<DriverUpdate>(r.StdOut);
     }
 

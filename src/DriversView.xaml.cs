@@ -125,10 +125,12 @@ public partial class DriversView : UserControl
         }
         catch (OperationCanceledException)
         {
+            foreach (var u in selected) u.Status = "Canceled";
             _shell.SetStatus("Canceled");
         }
         catch (Exception ex)
         {
+            foreach (var u in selected) u.Status = "Failed";
             _shell.Log("Driver install failed: " + ex.Message);
             _shell.SetStatus("Error");
         }

@@ -27,9 +27,9 @@ public static class IntegrityParsing
 
     public static RepairOutcome ParseDism(string output)
     {
-        // Order matters: a repair run also ends with the generic success line, so the restore
-        // phrase is checked first to report Repaired rather than Clean.
-        if (output.Contains("The restore operation completed successfully", StringComparison.OrdinalIgnoreCase))
+        // A restore run prints its success line whether or not there was anything to fix; only
+        // the repaired line means corruption was found and mended.
+        if (output.Contains("The component store corruption was repaired", StringComparison.OrdinalIgnoreCase))
             return RepairOutcome.Repaired;
 
         if (output.Contains("No component store corruption detected", StringComparison.OrdinalIgnoreCase))

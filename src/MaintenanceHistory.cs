@@ -29,7 +29,11 @@ public static class MaintenanceHistory
     {
         try
         {
-            var all = Load();
+            // Read here and not through Load: a history that is locked or unreadable throws and is
+            // kept as it is, instead of being overwritten with this run alone.
+            List<MaintenanceRunResult> all;
+            try { all = File.Exists(FilePath) ? JsonSerializer.Deserialize<List<MaintenanceRunResult>>(File.ReadAllText(FilePath)) ?? new() : new(); }
+            catch (JsonException) { all = new(); }
             all.Insert(0, run);
             // Newest runs are kept at the front, so trimming beyond 100 drops the oldest.
             if (all.Count > MaxEntries) all.RemoveRange(MaxEntries, all.Count - MaxEntries);

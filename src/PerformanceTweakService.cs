@@ -8,7 +8,7 @@ namespace Syrenex;
 public sealed partial class PerformanceTweakService
 {
     private const string UltimateGuid = "e9a42b02-d5df-448d-aa00-03f14749eb61";
-    private const int SeProfileSingleProcessPrivilege = 19;
+    private const int SeProfileSingleProcessPrivilege = 13;
     private const int SystemMemoryListInformation = 80;
     private const int MemoryPurgeStandbyList = 4;
 
@@ -109,13 +109,13 @@ public sealed partial class PerformanceTweakService
     {
         const string ps =
             "$e = Get-WinEvent -LogName 'Microsoft-Windows-Diagnostics-Performance/Operational' " +
-            "-FilterXPath \"*[System[(EventID=100)]]\" -MaxEvents 1 -ErrorAction Stop; " +
+            "-FilterXPath '*[System[(EventID=100)]]' -MaxEvents 1 -ErrorAction Stop; " +
             "[xml]$x = $e.ToXml(); $d = ($x.Event.EventData.Data | Where-Object {$_.Name -eq 'BootTime'}).'#text'; " +
             "'{0:n1}' -f ($d/1000)";
         try
         {
-            // The script is embedded in double quotes, so it must contain no unescaped double
-            // quotes of its own beyond the escaped XPath filter.
+            // The script is embedded in double quotes, so it must contain no double quotes of its
+            // own; the XPath filter is in single quotes.
             var r = await ProcessRunner.RunAsync("powershell", $"-NoProfile -NonInteractive -Command \"{ps}\"", ct, TimeSpan.FromSeconds(30));
             var t = r.StdOut.Trim();
             // Any output that does not parse as a number, including empty output when the log has

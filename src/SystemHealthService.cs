@@ -34,8 +34,8 @@ public sealed class SystemHealthService
             "$out+='[ System ]'",
             "$out+=Line 'Machine' ($cs.Manufacturer+' '+$cs.Model)",
             "$out+=Line 'Windows' ($os.Caption+'  '+$os.Version+' (build '+$os.BuildNumber+')')",
-            "$out+=Line 'Installed' ([Management.ManagementDateTimeConverter]::ToDateTime($os.InstallDate).ToString('yyyy-MM-dd'))",
-            "$out+=Line 'Last boot' ([Management.ManagementDateTimeConverter]::ToDateTime($os.LastBootUpTime).ToString('yyyy-MM-dd HH:mm'))",
+            "$out+=Line 'Installed' ($os.InstallDate.ToString('yyyy-MM-dd'))",
+            "$out+=Line 'Last boot' ($os.LastBootUpTime.ToString('yyyy-MM-dd HH:mm'))",
             "$out+=Line 'BIOS' ($bios.SMBIOSBIOSVersion+'  '+$bios.ReleaseDate)",
             "$out+=Line 'Motherboard' ($board.Manufacturer+' '+$board.Product)",
             "$out+=''",
@@ -67,7 +67,7 @@ public sealed class SystemHealthService
             "$pending=$false",
             "if(Test-Path 'HKLM:\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Component Based Servicing\\RebootPending'){$pending=$true}",
             "if(Test-Path 'HKLM:\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\WindowsUpdate\\Auto Update\\RebootRequired'){$pending=$true}",
-            "$out+=Line 'Pending reboot' (if($pending){'YES'}else{'no'})",
+            "$out+=Line 'Pending reboot' $(if($pending){'YES'}else{'no'})",
             "$out+=Line '.NET runtime' ([System.Runtime.InteropServices.RuntimeInformation]::FrameworkDescription)",
             "$out -join [Environment]::NewLine");
 

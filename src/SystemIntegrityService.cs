@@ -45,42 +45,49 @@ public sealed class SystemIntegrityService
     {
         string[] services = ["wuauserv", "bits", "cryptsvc", "msiserver"];
 
-        foreach (var svc in services)
+        // The services are started again in finally, so a cancellation or failure while they are
+        // stopped or the caches renamed never leaves Windows Update stopped.
+        try
         {
-            progress.Report($"Stopping {svc}...");
-            // The /y flag answers the prompt to also stop dependent services, so the command never
-            // waits for input.
-            await ProcessRunner.RunAsync("net", $"stop {svc} /y", ct, TimeSpan.FromSeconds(40));
-        }
-
-        var windir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-
-        foreach (var (src, dest) in new[]
-        {
-            (Path.Combine(windir, "SoftwareDistribution"), Path.Combine(windir, "SoftwareDistribution.bak")),
-            (Path.Combine(windir, "System32", "catroot2"), Path.Combine(windir, "System32", "catroot2.bak"))
-        })
-        {
-            try
+            foreach (var svc in services)
             {
-                // An old .bak copy would make the move fail, so it is deleted first; a missing
-                // source is skipped and leaves nothing to rename.
-                if (Directory.Exists(dest)) Directory.Delete(dest, true);
-                if (Directory.Exists(src)) Directory.Move(src, dest);
-                progress.Report($"Renamed {Path.GetFileName(src)}.");
+                progress.Report($"Stopping {svc}...");
+                // The /y flag answers the prompt to also stop dependent services, so the command never
+                // waits for input.
+                await ProcessRunner.RunAsync("net", $"stop {svc} /y", ct, TimeSpan.FromSeconds(40));
             }
-            catch (Exception ex)
+
+            var windir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+
+            foreach (var (src, dest) in new[]
             {
-                progress.Report($"Could not rename {Path.GetFileName(src)}: {ex.Message}");
+                (Path.Combine(windir, "SoftwareDistribution"), Path.Combine(windir, "SoftwareDistribution.bak")),
+                (Path.Combine(windir, "System32", "catroot2"), Path.Combine(windir, "System32", "catroot2.bak"))
+            })
+            {
+                try
+                {
+                    // An old .bak copy would make the move fail, so it is deleted first; a missing
+                    // source is skipped and leaves nothing to rename.
+                    if (Directory.Exists(dest)) Directory.Delete(dest, true);
+                    if (Directory.Exists(src)) Directory.Move(src, dest);
+                    progress.Report($"Renamed {Path.GetFileName(src)}.");
+                }
+                catch (Exception ex)
+                {
+                    progress.Report($"Could not rename {Path.GetFileName(src)}: {ex.Message}");
+                }
             }
         }
-
-        foreach (var svc in services)
+        finally
         {
-            progress.Report($"Starting {svc}...");
-            // Restart ignores the caller's token so a cancellation mid-reset never leaves Windows
-            // Update services stopped.
-            await ProcessRunner.RunAsync("net", $"start {svc}", CancellationToken.None, TimeSpan.FromSeconds(40));
+            foreach (var svc in services)
+            {
+                progress.Report($"Starting {svc}...");
+                // Restart ignores the caller's token so a cancellation mid-reset never leaves Windows
+                // Update services stopped.
+                await ProcessRunner.RunAsync("net", $"start {svc}", CancellationToken.None, TimeSpan.FromSeconds(40));
+            }
         }
 
         return "Windows Update components reset. Check for updates again.";
@@ -188,7 +195,7 @@ public sealed class SystemIntegrityService
             // outer quotes left on the first and last fields are trimmed below.
             var fields = line.Split("\",\"");
             if (fields.Length < 4) continue;
-            var signed = fields[3].Trim().Trim('"');
+            var signed = fields[2].Trim().Trim('"');
             // Only rows whose signed column reads FALSE are kept; any other value, including a
             // blank one, is treated as signed.
             if (!signed.Equals("FALSE", StringComparison.OrdinalIgnoreCase)) continue;

@@ -12,7 +12,8 @@ public class ParsingTests
         Assert.Equal(RepairOutcome.Unfixable, IntegrityParsing.ParseSfc("Windows Resource Protection found corrupt files but was unable to fix some of them."));
         Assert.Equal(RepairOutcome.Failed, IntegrityParsing.ParseSfc("You must be an administrator running a console session."));
 
-        Assert.Equal(RepairOutcome.Repaired, IntegrityParsing.ParseDism("The restore operation completed successfully.\r\nThe operation completed successfully."));
+        Assert.Equal(RepairOutcome.Repaired, IntegrityParsing.ParseDism("The restore operation completed successfully. The component store corruption was repaired.\r\nThe operation completed successfully."));
+        Assert.Equal(RepairOutcome.Clean, IntegrityParsing.ParseDism("The restore operation completed successfully.\r\nThe operation completed successfully."));
         Assert.Equal(RepairOutcome.Clean, IntegrityParsing.ParseDism("No component store corruption detected.\r\nThe operation completed successfully."));
         Assert.Equal(RepairOutcome.Clean, IntegrityParsing.ParseDism("The operation completed successfully."));
         Assert.Equal(RepairOutcome.Failed, IntegrityParsing.ParseDism("Error: 0x800f081f\r\nThe source files could not be found."));
