@@ -52,10 +52,10 @@ public partial class SoftwareCenterView : UserControl, IFeaturePage
 
     private void SearchBox_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        // Enter does nothing while another operation has the Search button disabled.
+        if (e.Key == Key.Enter && SearchButton.IsEnabled)
         {
-            // Enter reuses the Search button handler, so the same length check and busy handling
-            // apply.
+            // Enter reuses the Search button handler, so the same length check applies.
             Search_Click(sender, e);
         }
     }
@@ -331,8 +331,15 @@ public partial class SoftwareCenterView : UserControl, IFeaturePage
         try
         {
             // Success or failure is logged, and the pin list is reloaded either way.
-            bool ok = await _svc.AddPinAsync(id, new Progress<string>(_shell.Log), CancellationToken.None);
-            _shell.Log(ok ? "Software: pinned " + id + "." : "Software: could not pin " + id + ".");
+            try
+            {
+                bool ok = await _svc.AddPinAsync(id, new Progress<string>(_shell.Log), CancellationToken.None);
+                _shell.Log(ok ? "Software: pinned " + id + "." : "Software: could not pin " + id + ".");
+            }
+            catch (Exception ex)
+            {
+                _shell.Log("Software: could not pin " + id + " - " + ex.Message);
+            }
             await RefreshPinsAsync();
         }
         finally
@@ -353,7 +360,8 @@ public partial class SoftwareCenterView : UserControl, IFeaturePage
         SetBusy(true);
         try
         {
-            await _svc.RemovePinAsync(id, new Progress<string>(_shell.Log), CancellationToken.None);
+            try { await _svc.RemovePinAsync(id, new Progress<string>(_shell.Log), CancellationToken.None); }
+            catch (Exception ex) { _shell.Log("Software: could not unpin " + id + " - " + ex.Message); }
             await RefreshPinsAsync();
         }
         finally
@@ -517,15 +525,17 @@ public partial class SoftwareCenterView : UserControl, IFeaturePage
         SetBusy(true);
         var progress = new Progress<string>(_shell.Log);
         int done = 0;
+        // Held here, so deleting or switching the selected profile mid-install can't end the run.
+        var profile = _selectedProfile;
         try
         {
             // Iterates over a copy, so editing the profile's package list during an await cannot
             // break the loop with a collection-modified error.
-            foreach (string id in _selectedProfile.PackageIds.ToList())
+            foreach (string id in profile.PackageIds.ToList())
             {
                 // The pre-increment makes the counter 1-based, so three packages read 1/3, 2/3,
                 // 3/3. The total is read from the live list on every pass.
-                _shell.SetStatus($"Installing {id} ({++done}/{_selectedProfile.PackageIds.Count})...");
+                _shell.SetStatus($"Installing {id} ({++done}/{profile.PackageIds.Count})...");
                 // The result is ignored: a failed install moves on to the next package. Only
                 // cancellation or an exception ends the run early.
                 await _svc.InstallAsync(id, progress, _cts.Token);

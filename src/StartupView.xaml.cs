@@ -54,7 +54,9 @@ public partial class StartupView : UserControl, IFeaturePage
 
     private async Task ScanAsync()
     {
-        _cts = new CancellationTokenSource();
+        // A new scan cancels the one still running, so only the latest scan fills the list.
+        _cts?.Cancel();
+        var cts = _cts = new CancellationTokenSource();
         ScanButton.IsEnabled = false;
         _shell.SetWorkBusy(true);
         _shell.SetStatus("Reading startup items...");
@@ -67,7 +69,8 @@ public partial class StartupView : UserControl, IFeaturePage
             _entries.Clear();
             // The list stays empty while this awaits, so the empty-state text shows during the
             // scan.
-            var list = await _scanner.ScanAsync(_cts.Token);
+            var list = await _scanner.ScanAsync(cts.Token);
+            cts.Token.ThrowIfCancellationRequested();
             foreach (var entry in list)
             {
                 entry.ToggleRequested += OnToggle;
