@@ -9,7 +9,7 @@ using System.Windows.Controls;
 namespace Syrenex;
 
 /// <summary>
-/// Quét các mục khởi động, cho bật/tắt từng mục.
+/// Scans the startup items and lets each one be switched on or off.
 /// </summary>
 public partial class StartupView : UserControl, IFeaturePage
 {
@@ -37,7 +37,7 @@ public partial class StartupView : UserControl, IFeaturePage
 
     void IFeaturePage.OnFirstShown() => _ = ScanAsync();
 
-    /// <summary>Quét lại danh sách.</summary>
+    /// <summary>Scans the list again.</summary>
     public void Rescan() => _ = ScanAsync();
 
     private void Scan_Click(object sender, RoutedEventArgs e) => _ = ScanAsync();
@@ -102,7 +102,7 @@ public partial class StartupView : UserControl, IFeaturePage
     /// </summary>
     private async void OnToggle(object? sender, bool enabled)
     {
-        // sender là bản ghi vừa đổi trạng thái — bật/tắt thực sự nằm ở đây.
+        // sender is the entry whose state just changed; the real switch happens here.
         if (sender is not StartupEntry entry) return;
         try
         {

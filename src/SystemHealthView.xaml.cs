@@ -8,8 +8,8 @@ using System.Windows.Controls;
 namespace Syrenex;
 
 /// <summary>
-/// Sức khỏe hệ thống: tổng hợp máy, ổ, pin, Windows vào một báo cáo —
-/// sao chép hoặc lưu .txt.
+/// System health: machine, drives, battery and Windows gathered into one report, to copy or
+/// save as .txt.
 /// </summary>
 public partial class SystemHealthView : UserControl, IFeaturePage
 {
@@ -64,7 +64,7 @@ public partial class SystemHealthView : UserControl, IFeaturePage
     {
         // A clipboard failure is ignored on purpose, so nothing is logged in that case.
         try { Clipboard.SetText(ReportBox.Text); _shell.Log("System health: report copied to clipboard."); }
-        catch { /* clipboard bận — bỏ qua */ }
+        catch { /* clipboard busy - skipped */ }
     }
 
     private void Save_Click(object sender, RoutedEventArgs e)

@@ -9,9 +9,9 @@ using System.Windows.Controls;
 namespace Syrenex;
 
 /// <summary>
-/// Nhóm Khôi phục — trung tâm sửa lỗi hệ điều hành:
-/// SFC/DISM/Windows Update/Defender và chẩn đoán (sự kiện nghiêm trọng,
-/// crash dump, driver chưa ký).
+/// Repair page - the place to fix Windows itself:
+/// SFC/DISM/Windows Update/Defender and diagnostics (critical events,
+/// crash dumps, unsigned drivers).
 /// </summary>
 public partial class SystemIntegrityView : UserControl, IFeaturePage
 {
@@ -114,7 +114,7 @@ public partial class SystemIntegrityView : UserControl, IFeaturePage
     /// </summary>
     private async Task RefreshStatusAsync()
     {
-        // Pending reboot + Defender + bảo mật nền tảng — dùng chung một nút Làm mới.
+        // Pending reboot + Defender + platform security, all under one Refresh button.
         RefreshStatusButton.IsEnabled = false;
         try
         {
@@ -190,7 +190,7 @@ public partial class SystemIntegrityView : UserControl, IFeaturePage
     /// </summary>
     private void Append(string line) => RepairOutput.AppendText(line.TrimEnd() + "\n");
 
-    /// <summary>DISM/SFC log có thể rất dài — giữ tối đa 40 dòng cuối.</summary>
+    /// <summary>DISM/SFC logs can be very long; keeps at most the last 40 lines.</summary>
     private static string Trim(string s)
     {
         var lines = s.Split('\n');
