@@ -10,12 +10,12 @@ using System.Windows.Data;
 
 namespace Syrenex;
 
+/// <summary>
+/// Page for the disk and registry cleanup: Analyze fills the category sizes and the registry
+/// findings, and Clean removes whatever is selected after a confirmation.
+/// </summary>
 public partial class CleanPcView : UserControl
 {
-    /// <summary>
-    /// Page for the disk and registry cleanup: Analyze fills the category sizes and the registry
-    /// findings, and Clean removes whatever is selected after a confirmation.
-    /// </summary>
     private readonly CleanupService _cleanup = new();
     private readonly RegistryCleanupService _registry = new();
     private readonly RestorePointService _restore = new();

@@ -7,12 +7,12 @@ using System.Windows.Controls;
 
 namespace Syrenex;
 
+/// <summary>
+/// Dashboard page: a health snapshot with a score, warnings, summary cards and per-drive free
+/// space, plus the HTML PC report.
+/// </summary>
 public partial class DashboardView : UserControl, IFeaturePage
 {
-    /// <summary>
-    /// Dashboard page: a health snapshot with a score, warnings, summary cards and per-drive free
-    /// space, plus the HTML PC report.
-    /// </summary>
     private readonly DashboardService _svc = new();
     private readonly PcReportService _report = new();
     private readonly MainWindow _shell;

@@ -7,7 +7,7 @@ using System.Windows.Data;
 namespace Syrenex;
 
 /// <summary>
-/// Privacy & Telemetry page - reads each privacy setting's current state, lets the
+/// Privacy &amp; Telemetry page - reads each privacy setting's current state, lets the
 /// user harden or revert toggles (or run one-off cleanups), and shows a score.
 /// </summary>
 public partial class PrivacyView : UserControl, IFeaturePage

@@ -13,10 +13,10 @@ namespace Syrenex;
 /// </summary>
 public partial class StartupView : UserControl, IFeaturePage
 {
+    private readonly MainWindow _shell;
     /// <summary>
     /// Owned by this view and reused for every scan and every toggle.
     /// </summary>
-    private readonly MainWindow _shell;
     private readonly StartupScanner _scanner = new();
     private readonly ObservableCollection<StartupEntry> _entries = new();
     private CancellationTokenSource? _cts;
