@@ -74,7 +74,7 @@ public sealed class DiskScanner
 
     private static DiskScanResult Scan(string root, IProgress<string>? progress, CancellationToken ct)
     {
-        var sw = Environment.TickCount64;
+        var started = Environment.TickCount64;
         // Normalises to exactly one trailing separator, so "D:\data" and "D:\data\" both become
         // "D:\data\" and a drive root stays "C:\"; the key matches byPath and the root check below.
         root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
@@ -208,7 +208,7 @@ public sealed class DiskScanner
                            .OrderByDescending(n => n.TotalBytes)
                            .Take(TopCount)
                            .ToList();
-        var ext2 = extStats.Select(kv => new ExtensionStat(kv.Key, kv.Value.Bytes, kv.Value.Count))
+        var byExtension = extStats.Select(kv => new ExtensionStat(kv.Key, kv.Value.Bytes, kv.Value.Count))
                            .OrderByDescending(e => e.Bytes)
                            .Take(60)
                            .ToList();
@@ -218,11 +218,11 @@ public sealed class DiskScanner
             Root = rootNode,
             LargestFiles = top,
             LargestFolders = folderTop,
-            ByExtension = ext2,
+            ByExtension = byExtension,
             TotalFiles = files,
             TotalFolders = folders,
             DeniedFolders = denied,
-            Elapsed = TimeSpan.FromMilliseconds(Environment.TickCount64 - sw),
+            Elapsed = TimeSpan.FromMilliseconds(Environment.TickCount64 - started),
         };
     }
 

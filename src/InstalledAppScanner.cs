@@ -70,14 +70,14 @@ public sealed class InstalledAppScanner
 
                 var systemComponent = IsSystemComponent(child);
                 var publisher = ReadString(child, "Publisher");
-                var location2 = ReadString(child, "InstallLocation");
-                var (group, sortOrder) = Classify(name, publisher, location2, systemComponent);
+                var installLocation = ReadString(child, "InstallLocation");
+                var (group, sortOrder) = Classify(name, publisher, installLocation, systemComponent);
                 var app = new InstalledApp
                 {
                     Name = name.Trim(),
                     InstalledVersion = ReadInstalledVersion(child),
                     Publisher = publisher,
-                    InstallLocation = location2,
+                    InstallLocation = installLocation,
                     UninstallString = ReadString(child, "UninstallString"),
                     InstallDate = ReadInstallDate(child),
                     AppGroup = group,
