@@ -39,9 +39,9 @@ public partial class DriversView : UserControl
     /// The returned task is discarded; errors raised inside ScanAsync's try blocks are logged and
     /// shown in the status there.
     /// </summary>
-    public void Scan() => ScanAsync();
+    public void Scan() => _ = ScanAsync();
 
-    private void Scan_Click(object sender, RoutedEventArgs e) => ScanAsync();
+    private void Scan_Click(object sender, RoutedEventArgs e) => _ = ScanAsync();
 
     private async Task ScanAsync()
     {

@@ -38,4 +38,4 @@ public sealed class RegistryFinding : INotifyPropertyChanged
 }
 
 /// <summary>Result of deleting a batch of registry findings.</summary>
-public sealed record RegistryCleanupResult(int Removed, int Errors, string BackupFile);
+public sealed record RegistryCleanupResult(int Removed, int Errors, string? BackupFile);
