@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace Syrenex;
 
 /// <summary>One scannable junk category (files / registry / special).</summary>

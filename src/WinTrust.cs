@@ -1,10 +1,5 @@
 using System;
-using System.IO;
-using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Text.Json;
 
 namespace Syrenex;
 
