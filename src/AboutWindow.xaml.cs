@@ -20,9 +20,9 @@ public partial class AboutWindow : Window
         CopyrightText.Text = attrs.Length > 0 ? ((AssemblyCopyrightAttribute)attrs[0]).Copyright : "Copyright (c) 2026 Evverix (evverix.example). All rights reserved.";
     }
 
-    private const string RepoUrl = "https://syrenex.evverix.example/";
+    private const string WebsiteUrl = "https://syrenex.evverix.example/";
 
-    private void Repo_Click(object sender, RoutedEventArgs e) => ShellLauncher.OpenUrl(RepoUrl);
+    private void Repo_Click(object sender, RoutedEventArgs e) => ShellLauncher.OpenUrl(WebsiteUrl);
 
     private void OpenSettings_Click(object sender, RoutedEventArgs e)
     {
@@ -38,7 +38,7 @@ public partial class AboutWindow : Window
             $"Syrenex {VersionText.Text}",
             $"Runtime: {RuntimeText.Text}",
             $"System:  {OsText.Text}",
-            RepoUrl);
+            WebsiteUrl);
         // Clipboard.SetText throws when another process holds the clipboard open; copying is then
         // skipped silently.
         try { Clipboard.SetText(text); } catch { /* clipboard busy */ }

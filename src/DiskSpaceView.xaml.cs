@@ -40,7 +40,7 @@ public partial class DiskSpaceView : UserControl, IFeaturePage
         ExtGrid.ItemsSource = _exts;
         ReclaimGrid.ItemsSource = _reclaim;
 
-        // Duplicate results grouped by their group number, so the matches
+        // Duplicate results grouped by their group, so the matches
         // each have a clear header above them.
         var view = CollectionViewSource.GetDefaultView(_dupItems);
         // Rows are grouped by their Group value, which the group header template shows as "Group
